@@ -1,0 +1,1 @@
+namespace DalvaFen.Core.Client;

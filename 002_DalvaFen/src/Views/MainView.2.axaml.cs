@@ -1,0 +1,5 @@
+namespace DalvaFen.Views;
+
+using Avalonia.Controls;
+
+public partial class MainView : UserControl;
