@@ -64,7 +64,7 @@ public class App : Application
 
             // Runs on the thread pool so engine startup does not hold up the UI thread. By this
             // point the window, activation and second-start handlers are already wired.
-            _ = Task.Run(() => engine.StartAsync());
+            _ = Task.Run(() => engine.StartAsync(CancellationToken.None));
         }
 
         base.OnFrameworkInitializationCompleted();

@@ -14,13 +14,7 @@ namespace DalvaFen.Core.App;
 /// A beta is gated like every other edition: the loader runs the smoke test there
 /// exactly as in stable, the launcher having no channel opinion about what gets gated.
 /// </summary>
-public sealed record DryRunRecord(
-    string GameFolder,
-    string FilesId,
-    string KitId,
-    bool Passed,
-    string? LogPath,
-    PlayFailureKind? Failure);
+public sealed partial record DryRunRecord;
 
 /// <summary>
 /// <see cref="DryRunRecord"/>'s place on disk: a small JSON file in the cache, written

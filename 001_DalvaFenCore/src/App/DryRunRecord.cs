@@ -9,12 +9,12 @@ using DalvaFen.Core.Play;
 /// <param name="Passed">Whether the harness passed.</param>
 /// <param name="LogPath">Absolute harness log path.</param>
 /// <param name="Failure">Failure kind when <paramref name="Passed"/> is false.</param>
-public sealed record DryRunRecord(
+public sealed partial record DryRunRecord(
     string GameFolder,
     string FilesId,
     string KitId,
     bool Passed,
-    string LogPath,
+    string? LogPath,
     PlayFailureKind? Failure)
 {
     /// <summary>

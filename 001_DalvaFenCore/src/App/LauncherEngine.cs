@@ -175,7 +175,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             {
                 var state = ReadinessEvaluator.Evaluate(Facts(operationRunning: false));
                 continuePaused = _settings.DownloadsPaused && state is ReadinessState.Install
-                    or ReadinessState.Update or ReadinessState.VerifyNeeded;
+                    or ReadinessState.Update or ReadinessState.Repair;
                 continuePaused = continuePaused && !_gameRunning;
             }
 
@@ -1164,13 +1164,13 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         return new ReadinessFacts(
             OperationRunning: operationRunning,
             LauncherUpdateRequired: LauncherUpdateRequired(),
-            HasGameFolder: _settings.GameFolder is not null,
-            GameFolderAccepted: _folder?.Accepted == true,
-            ClientStatusKnown: _clientStatus is not null and not ClientCheckStatus.NoReceipt,
-            HasClientManifest: _client is not null,
-            ClientFilesMatch: _clientStatus == ClientCheckStatus.UpToDate && !VerifyFoundChanges(),
+            GameFolderChosen: _settings.GameFolder is not null,
+            GameFolderValid: _folder?.Accepted == true,
+            ReceiptExists: _clientStatus is not null and not ClientCheckStatus.NoReceipt,
+            ManifestAccepted: _client is not null,
+            FilesUpToDate: _clientStatus == ClientCheckStatus.UpToDate && !VerifyFoundChanges(),
             KitReady: _kitReady,
-            DryRunFailedForCurrent: recorded,
+            DryRunFailed: recorded,
             GameRunning: _gameRunning);
     }
 
@@ -1222,8 +1222,8 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             Refreshing = _refreshing,
             LauncherCheck = _launcherCheck,
             ClientCheck = _clientCheck,
-            Release = _client is not null ? ReleaseStatus.Ready :
-                      _p.HasTrustedKeys ? ReleaseStatus.Waiting : ReleaseStatus.NoKeys,
+            Release = _client is not null ? ReleaseStatus.Accepted :
+                      _p.HasTrustedKeys ? ReleaseStatus.NoneAccepted : ReleaseStatus.NoTrustedKey,
             FirstStartNoticeOwed = IsNoticeOwed(),
             DownloadsPaused = _settings.DownloadsPaused,
             SpeedLimitBytesPerSecond = _settings.DownloadSpeedLimitBytesPerSecond,

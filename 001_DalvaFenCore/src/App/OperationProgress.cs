@@ -23,7 +23,7 @@ public sealed record OperationProgress(
 {
     /// <summary>Whether pausing applies to this kind.</summary>
     public bool CanPause => Kind is
-        OperationKind.StartUpdateRepair or OperationKind.CheckForUpdate;
+        OperationKind.Install or OperationKind.Update;
 
     /// <summary>Whether the ring can draw a <c>Done / BytesTotal</c> line.</summary>
     public bool HasBytes => BytesTotal > 0;

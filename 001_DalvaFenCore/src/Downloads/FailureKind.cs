@@ -16,6 +16,10 @@ public enum FailureKind
     /// <summary>The file is locked or access is denied.</summary>
     Files,
     Download,
+    /// <summary>The downloaded content does not match what the manifest names.</summary>
+    Integrity,
+    /// <summary>The content server could not be reached or kept failing.</summary>
+    Network,
     /// <summary>None of the above, or unknown.</summary>
     Unknown
 }

@@ -405,6 +405,63 @@ public sealed partial class HttpObjectDownloader : IObjectDownloader
     }
 
     /// <summary>
+    /// Brings one object to disk: a final file that hashes right is kept; otherwise transfers are
+    /// attempted until one completes. A pause ends the attempt and waits for Resume; a body that
+    /// hashes wrong is fetched again from zero a bounded number of times; a network failure is
+    /// retried after a growing delay up to the bound.
+    /// </summary>
+    private async Task DownloadObjectAsync(ObjectJob job, ProgressTracker tracker, CancellationToken cancellationToken)
+    {
+        await KeepOrDiscardFinalFileAsync(job, tracker, cancellationToken).ConfigureAwait(false);
+        var integrityFailures = 0;
+        var networkFailures = 0;
+        while (!job.Completed)
+        {
+            await _pause.WaitWhilePausedAsync(cancellationToken).ConfigureAwait(false);
+            var pauseToken = _pause.Token;
+            try
+            {
+                await TransferAsync(job, tracker, pauseToken, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (pauseToken.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+            {
+                LogPausedTransfer(job.Request.Sha256);
+            }
+            catch (IntegrityMismatchException exception)
+            {
+                // What was written cannot be trusted as a prefix, so the next attempt starts at zero.
+                DeleteFile(job.PartPath);
+                job.SetCounted(tracker, 0);
+                if (++integrityFailures > _options.MaxIntegrityRetries)
+                {
+                    throw new LauncherException(FailureKind.Integrity,
+                        $"Object {job.Request.Sha256} does not match its hash: {exception.Message}", exception)
+                    {
+                        Path = job.FinalPath,
+                    };
+                }
+
+                LogIntegrityRetry(job.Request.Sha256, exception.Message);
+            }
+            catch (Exception exception) when (IsNetworkError(exception) && !cancellationToken.IsCancellationRequested)
+            {
+                if (++networkFailures >= _options.MaxNetworkAttempts)
+                {
+                    throw new LauncherException(FailureKind.Network,
+                        $"Downloading {job.Request.Sha256} failed: {DescribeNetworkError(exception)}", exception)
+                    {
+                        Path = job.FinalPath,
+                    };
+                }
+
+                var delay = _options.NetworkRetryDelay * Math.Pow(2, networkFailures - 1);
+                LogNetworkRetry(exception, job.Request.Sha256, networkFailures, _options.MaxNetworkAttempts, delay);
+                await Task.Delay(delay, _time, cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
     /// Decides whether a file already under the final name can stand for the object. It is kept
     /// only when both its size and its hash match; otherwise it is deleted and the object counts
     /// only its partial file.

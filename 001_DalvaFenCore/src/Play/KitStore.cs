@@ -210,7 +210,7 @@ public sealed class KitStore : IKitStore
 
             if (!file.Exists)
             {
-                KitStatus status = WasRecentlyVerified(kitId) ? KitStatus.Damaged : KitStatus.Missing;
+                KitStatus status = WasRecentlyVerified(kitId) ? KitStatus.Vanished : KitStatus.Changed;
                 _logger.LogWarning("Kit file {Path} is missing ({Status})", path, status);
                 return new KitCheckResult(status, directory, path);
             }
@@ -390,6 +390,3 @@ public sealed class KitStore : IKitStore
     }
 }
 
-internal sealed record KitRecord(int Schema, string KitId, IReadOnlyList<KitRecordFile> Files);
-
-internal sealed record KitRecordFile(string Path, string Sha256, long Size, DateTime LastWriteUtc);

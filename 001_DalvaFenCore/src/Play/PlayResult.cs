@@ -24,7 +24,7 @@ public sealed record PlayResult(
 {
     /// <summary>A not-launched result with the given failure kind (and optional file detail).</summary>
     public static PlayResult Fail(PlayFailureKind kind, string? path = null) =>
-        new(PlayOutcome.NotLaunched, Failure: kind, Path: path);
+        new(PlayOutcome.Failed, Failure: kind, Path: path);
 }
 
 /// <summary>

@@ -85,8 +85,8 @@ public sealed class PlayService : IPlayService, IDisposable
 
             if (run.Succeeded)
                 return session is null
-                    ? new PlayResult(PlayOutcome.Launched, ExitCode: 0, LogPath: run.LogPath)
-                    : new PlayResult(PlayOutcome.Running, ExitCode: 0, LogPath: run.LogPath, Session: session);
+                    ? new PlayResult(PlayOutcome.StartedButNoGame, ExitCode: 0, LogPath: run.LogPath)
+                    : new PlayResult(PlayOutcome.Started, ExitCode: 0, LogPath: run.LogPath, Session: session);
 
             var kind = run.TimedOut
                 ? PlayFailureKind.PatcherTimedOut
@@ -99,7 +99,7 @@ public sealed class PlayService : IPlayService, IDisposable
                 _logger.LogWarning("Patcher reported {Kind} but a game runs from {Folder}",
                     kind, request.GameFolder);
                 return new PlayResult(
-                    PlayOutcome.Running,
+                    PlayOutcome.Started,
                     kind,
                     run.ExitCode,
                     run.LogPath,

@@ -1,3 +1,5 @@
+using DalvaFen.Core.Manifests;
+
 namespace DalvaFen.Core.SelfUpdate;
 
 public enum SelfUpdateStatus
@@ -30,6 +32,43 @@ public enum SelfUpdateStatus
 
     /// <summary>Velopack is applying the update and will restart the launcher.</summary>
     Applying,
+
+    /// <summary>
+    /// An update is available (only returned by the non-applying check).
+    /// </summary>
+    Available,
+
+    /// <summary>
+    /// The launcher runs a development build that Velopack does not manage.
+    /// </summary>
+    Unmanaged,
+
+    /// <summary>
+    /// The update feed could not be reached; the offline start remains possible.
+    /// </summary>
+    FeedUnreachable,
+
+    /// <summary>
+    /// The update package could not be downloaded; the offline start remains possible.
+    /// </summary>
+    DownloadFailed,
+
+    /// <summary>
+    /// The update package could not be applied; a valid copy of the launcher remains.
+    /// </summary>
+    ApplyFailed,
+
+    /// <summary>
+    /// The update was applied, the launcher shut down and the new version restarted —
+    /// or is the version that just restarted.
+    /// </summary>
+    Applied,
+
+    /// <summary>
+    /// The self-update gave up waiting for another launcher process; the launcher keeps
+    /// running on the old version.
+    /// </summary>
+    TimedOut,
 }
 
 public enum UpdateKind
@@ -42,3 +81,9 @@ public enum UpdateKind
     /// </summary>
     Invalid,
 }
+
+/// <summary>
+/// What the launcher manifest asks of the running launcher: the kind, whether there is something to
+/// install, the version it names, and why when the manifest could not be used.
+/// </summary>
+public sealed record UpdateDecision(UpdateKind Kind, bool UpdateAvailable, LauncherVersion? Target, string? Reason);

@@ -296,3 +296,99 @@ public sealed class ManifestCheckedWebSource : SimpleWebSource
         }
     }
 }
+
+/// <summary>
+/// The launcher's updater over the Velopack seam: decides from the running version against the
+/// signed launcher manifest, downloads only the package that manifest names, and applies it.
+/// </summary>
+public sealed class VelopackSelfUpdater(IVelopackGateway gateway, Microsoft.Extensions.Logging.ILogger<VelopackSelfUpdater> logger) : ISelfUpdater
+{
+    public bool IsInstalled => gateway.IsInstalled;
+
+    public string RunningVersion => gateway.CurrentVersion;
+
+    public UpdateDecision Decide(LauncherManifest manifest)
+    {
+        ArgumentNullException.ThrowIfNull(manifest);
+        if (!LauncherVersion.TryParse(this.RunningVersion, out LauncherVersion? running)
+            || !LauncherVersion.TryParse(manifest.Version, out LauncherVersion? target)
+            || !LauncherVersion.TryParse(manifest.MinimumVersion, out LauncherVersion? minimum))
+        {
+            return new UpdateDecision(UpdateKind.Invalid, false, null,
+                $"versions '{this.RunningVersion}', '{manifest.Version}' and '{manifest.MinimumVersion}' do not all parse");
+        }
+
+        if (running.CompareTo(minimum) < 0)
+        {
+            return new UpdateDecision(UpdateKind.Required, true, target, $"{running} is below the minimum {minimum}");
+        }
+
+        return running.CompareTo(target) < 0
+            ? new UpdateDecision(UpdateKind.Optional, true, target, null)
+            : new UpdateDecision(UpdateKind.None, false, target, null);
+    }
+
+    public async Task<SelfUpdateResult> DownloadAsync(LauncherManifest manifest, IProgress<int>? progress, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(manifest);
+        if (!this.IsInstalled)
+        {
+            return new SelfUpdateResult(SelfUpdateStatus.NotInstalled, "This launcher was not installed by Velopack.");
+        }
+
+        if (!LauncherVersion.TryParse(manifest.Version, out LauncherVersion? version))
+        {
+            return new SelfUpdateResult(SelfUpdateStatus.InvalidManifest, $"'{manifest.Version}' is not a launcher version.");
+        }
+
+        ExpectedPackage expected = new(version, manifest.FullPackage);
+        try
+        {
+            UpdateInfo? update = await gateway.CheckForUpdatesAsync(cancellationToken).ConfigureAwait(false);
+            string? mismatch = expected.FindMismatch(update?.TargetFullRelease);
+            if (mismatch is not null)
+            {
+                return new SelfUpdateResult(SelfUpdateStatus.FeedMismatch, mismatch);
+            }
+
+            await gateway.DownloadAsync(update!, expected, p => progress?.Report(p), cancellationToken).ConfigureAwait(false);
+            return new SelfUpdateResult(SelfUpdateStatus.Downloaded, null);
+        }
+        catch (PackageCheckException e)
+        {
+            return new SelfUpdateResult(SelfUpdateStatus.PackageCheckFailed, e.Message);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            logger.LogWarning(e, "The launcher update could not be downloaded");
+            return new SelfUpdateResult(SelfUpdateStatus.Failed, e.Message);
+        }
+    }
+
+    public async Task<SelfUpdateResult> ApplyAndRestartAsync(LauncherManifest manifest, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(manifest);
+        if (!this.IsInstalled)
+        {
+            return new SelfUpdateResult(SelfUpdateStatus.NotInstalled, "This launcher was not installed by Velopack.");
+        }
+
+        VelopackAsset? staged = gateway.PendingRestart;
+        if (staged is null)
+        {
+            return new SelfUpdateResult(SelfUpdateStatus.NothingToApply, "No update is staged.");
+        }
+
+        try
+        {
+            await PackageCheck.VerifyStoredAsync(gateway.LocalPackagePath(staged), manifest.FullPackage, cancellationToken).ConfigureAwait(false);
+        }
+        catch (PackageCheckException e)
+        {
+            return new SelfUpdateResult(SelfUpdateStatus.PackageCheckFailed, e.Message);
+        }
+
+        gateway.ApplyAndRestart(staged);
+        return new SelfUpdateResult(SelfUpdateStatus.Applying, null);
+    }
+}

@@ -45,10 +45,10 @@ public static class SingleInstance
         try
         {
             // AutoReset: each Set wakes the listener exactly once, and the event clears itself.
-            EventWaitHandle activate = new(
-                initialState: false,
-                EventResetMode.AutoReset,
-                eventName);
+            // Outside Windows there is no named event, as SignalPrimaryAsync knows too.
+            EventWaitHandle? activate = OperatingSystem.IsWindows()
+                ? new(initialState: false, EventResetMode.AutoReset, eventName)
+                : null;
 
             return new PrimaryInstance(mutex, activate, logger);
         }
@@ -121,7 +121,7 @@ public static class SingleInstance
     {
         private readonly Mutex _mutex;
 
-        private readonly EventWaitHandle _activate;
+        private readonly EventWaitHandle? _activate;
 
         private readonly Thread _listener;
 
@@ -131,7 +131,7 @@ public static class SingleInstance
 
         private int _disposed;
 
-        public PrimaryInstance(Mutex mutex, EventWaitHandle activate, ILogger logger)
+        public PrimaryInstance(Mutex mutex, EventWaitHandle? activate, ILogger logger)
         {
             this._mutex = mutex;
             this._activate = activate;
@@ -151,7 +151,7 @@ public static class SingleInstance
         {
             // WaitAny returns the lowest signalled index, so when stop and activate are both set,
             // stop wins. Index 1 is the activation event.
-            WaitHandle[] handles = [this._stop, this._activate];
+            WaitHandle[] handles = this._activate is null ? [this._stop] : [this._stop, this._activate];
             try
             {
                 // The disposed check stops an activation that races with Dispose from raising the
@@ -175,7 +175,7 @@ public static class SingleInstance
                 // The listener disposes the handles it waits on only after its last wait, so
                 // Dispose never closes a handle mid-wait.
                 this._stop.Dispose();
-                this._activate.Dispose();
+                this._activate?.Dispose();
             }
         }
 

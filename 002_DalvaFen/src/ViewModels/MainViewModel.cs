@@ -142,14 +142,14 @@ public partial class MainViewModel : ViewModelBase
         {
             ConnectionState.Online => Strings.ConnectionOnline,
             ConnectionState.Offline => Strings.ConnectionOffline,
-            ConnectionState.LauncherCheckFailed when _snapshot.ClientCheck == ManifestCheck.Failed => Strings.ConnectionGameCheckFailed,
-            ConnectionState.LauncherCheckFailed => Strings.ConnectionLauncherCheckFailed,
+            ConnectionState.Partial when _snapshot.ClientCheck == ManifestCheck.NotReachable => Strings.ConnectionGameCheckFailed,
+            ConnectionState.Partial => Strings.ConnectionLauncherCheckFailed,
             _ => Strings.ConnectionUnknown
         };
 
     // Which dot the status text gets beside it: online, or failed when offline or when the launcher could not be verified.
     public bool IsConnectionOnline => _snapshot.Connection == ConnectionState.Online;
-    public bool IsConnectionFailed => _snapshot.Connection is ConnectionState.Offline or ConnectionState.LauncherCheckFailed;
+    public bool IsConnectionFailed => _snapshot.Connection is ConnectionState.Offline or ConnectionState.Partial;
 
     // The language is bound both ways like Section; switching it changes the UI language and tells the engine.
     public bool IsRussian { get => UiLanguage.Current == "ru"; set { if (value) SetLanguage("ru"); } }
@@ -195,20 +195,20 @@ public partial class MainViewModel : ViewModelBase
             };
         }
         // While bootstrapping, the busy headline wins over a running game.
-        if (s.GameRunning && s.State != ReadinessState.Bootstrapping) return (Strings.HeadlineGameRunning, null, Tone.Accent);
+        if (s.GameRunning && s.State != ReadinessState.Busy) return (Strings.HeadlineGameRunning, null, Tone.Accent);
         // Checked before the readiness switch, so a client that needs files but has no complete
         // release explains why rather than offering an action.
         if (IsNoReleaseHeadline)
             return (Strings.HeadlineNoRelease, ReleaseProblemText, Tone.Caution);
         return s.State switch
         {
-            ReadinessState.Bootstrapping => (Strings.HeadlineBusy, null, Tone.Neutral),
+            ReadinessState.Busy => (Strings.HeadlineBusy, null, Tone.Neutral),
             ReadinessState.LauncherUpdateRequired => (Strings.HeadlineLauncherUpdateRequired, Strings.ReasonLauncherUpdateRequired, Tone.Caution),
-            ReadinessState.ChooseGameFolder => (Strings.HeadlineChooseFolder, Strings.StatusChooseFolder, Tone.Neutral),
+            ReadinessState.ChooseFolder => (Strings.HeadlineChooseFolder, Strings.StatusChooseFolder, Tone.Neutral),
             ReadinessState.Install => (Strings.HeadlineInstall, null, Tone.Accent),
             ReadinessState.Update => (Strings.HeadlineUpdate, Strings.StatusUpdate, Tone.Accent),
             ReadinessState.CannotStart => (Strings.HeadlineCannotStart, null, Tone.Critical),
-            ReadinessState.ReadyToPlay => (Strings.HeadlinePlay, null, Tone.Accent),
+            ReadinessState.Play => (Strings.HeadlinePlay, null, Tone.Accent),
             _ => (Strings.HeadlineRepair, Strings.StatusRepair, Tone.Caution)
         };
     }
@@ -229,8 +229,8 @@ public partial class MainViewModel : ViewModelBase
         {
             ReadinessState.CannotStart => (Strings.ButtonPlay, false, null),
             ReadinessState.LauncherUpdateRequired => (Strings.ButtonWaitingForUpdate, false, null),
-            ReadinessState.ChooseGameFolder => (Strings.ButtonChooseFolder, true, null),
-            ReadinessState.ReadyToPlay => s switch
+            ReadinessState.ChooseFolder => (Strings.ButtonChooseFolder, true, null),
+            ReadinessState.Play => s switch
             {
                 { GameRunning: true } or { PlayBlocked: true } => (Strings.ButtonPlay, false, Strings.ReasonGameRunning),
                 { Refreshing: true } => (Strings.ButtonPlay, false, Strings.ReasonRefreshing),
@@ -239,7 +239,7 @@ public partial class MainViewModel : ViewModelBase
             ReadinessState.Install
             or ReadinessState.Update
             or ReadinessState.Repair
-            or ReadinessState.AutomaticClosedRepair =>
+            or ReadinessState.RecoveryPending =>
                 MainButtonAction(s, s.State switch
                 {
                     ReadinessState.Install => Strings.ButtonInstall,
@@ -255,7 +255,7 @@ public partial class MainViewModel : ViewModelBase
     {
         // No reason is given here: the missing release is already reported by the headline or the
         // release notice.
-        if (s.Release != ReleaseStatus.Complete) return (text, false, null);
+        if (s.Release != ReleaseStatus.Accepted) return (text, false, null);
         if (s.GameRunning) return (text, false, Strings.ReasonGameRunning);
         if (s.Refreshing) return (text, false, Strings.ReasonRefreshing);
         return (text, true, null);
@@ -263,12 +263,12 @@ public partial class MainViewModel : ViewModelBase
 
     // When the client still needs an install, update or repair, missing release data is the headline.
     private bool IsNoReleaseHeadline =>
-        _snapshot is { Started: true, LauncherUpdating: false, Operation: null } and { Release: not ReleaseStatus.Complete }
+        _snapshot is { Started: true, LauncherUpdating: false, Operation: null } and { Release: not ReleaseStatus.Accepted }
         && _snapshot.State is
             ReadinessState.Install
             or ReadinessState.Update
             or ReadinessState.Repair
-            or ReadinessState.AutomaticClosedRepair;
+            or ReadinessState.RecoveryPending;
 
     public string MainButtonText => MainButton().Text;
     public bool MainButtonEnabled => MainButton().Enabled;
@@ -290,13 +290,13 @@ public partial class MainViewModel : ViewModelBase
     // Verify restores the full client, so it waits until nothing is running, no game is open and the launcher is not updating.
     public bool CanVerify =>
         _snapshot is { Started: true, Operation: null, GameRunning: false, LauncherUpdating: false }
-        && _snapshot.State is ReadinessState.Repair or ReadinessState.Update or ReadinessState.CannotStart or ReadinessState.ReadyToPlay;
+        && _snapshot.State is ReadinessState.Repair or ReadinessState.Update or ReadinessState.CannotStart or ReadinessState.Play;
 
     public bool HasGameFolder => _snapshot.GameFolder is not null;
 
     public string ReleaseProblemText => _snapshot.Release switch
     {
-        ReleaseStatus.NoRelease => Strings.ReasonNoRelease,
+        ReleaseStatus.NoneAccepted => Strings.ReasonNoRelease,
         ReleaseStatus.NoTrustedKey => Strings.ReasonNoTrustedKey,
         _ => ""
     };
@@ -304,16 +304,16 @@ public partial class MainViewModel : ViewModelBase
     /// <summary>
     /// Skips the case where the release problem is already the headline, so it is not stated twice.
     /// </summary>
-    public bool HasReleaseProblem => _snapshot.Started && _snapshot.Release != ReleaseStatus.Complete && !IsNoReleaseHeadline;
+    public bool HasReleaseProblem => _snapshot.Started && _snapshot.Release != ReleaseStatus.Accepted && !IsNoReleaseHeadline;
 
     // A failure block already states the problem, so an unverified version is not repeated beside it.
-    public bool ShowUpdateCheckNotice => _snapshot.ClientCheck == ManifestCheck.Failed && !HasFailure;
+    public bool ShowUpdateCheckNotice => _snapshot.ClientCheck == ManifestCheck.NotReachable && !HasFailure;
     public string UpdateCheckNoticeText => _snapshot.Connection == ConnectionState.Offline
         ? Strings.StatusOffline
         : Strings.StatusGameCheckFailed;
 
     public bool ShowGameClosedQuickly =>
-        _snapshot is { Started: true, State: ReadinessState.ReadyToPlay, GameClosedQuickly: true, GameRunning: false, Operation: null } && !HasFailure;
+        _snapshot is { Started: true, State: ReadinessState.Play, GameClosedQuickly: true, GameRunning: false, Operation: null } && !HasFailure;
 
     public string GameClosedQuicklyText => Strings.StatusGameClosedQuickly;
 
@@ -349,7 +349,7 @@ public partial class MainViewModel : ViewModelBase
     // The speed and remaining time describe downloading the game files or the kit, the two steps that move bytes over the network.
     // A paused operation is excluded: its rate is a stale sample that lingers until the next publish.
     private bool IsTransferring => _snapshot.Operation is { Paused: false } op
-        && op.Step is OperationStep.Download or OperationStep.DownloadKit;
+        && op.Step is OperationStep.Downloading or OperationStep.Kit;
 
     /// <summary>
     /// IsTransferring has already matched a non-null Operation. The cast drops any fractional byte
@@ -421,7 +421,7 @@ public partial class MainViewModel : ViewModelBase
 
     private static string FailureTitle(EngineFailure failure)
     {
-        if (failure.Context == FailureContext.ReleaseCheckback) return Strings.ErrorTitleRelease;
+        if (failure.Context == FailureContext.Release) return Strings.ErrorTitleRelease;
         if (IsFailedStart(failure)) return Strings.ErrorTitleGameDidNotStart;
         if (failure.Play == PlayFailureKind.KitRemoved) return Strings.ErrorTitleKitRemoved;
         return failure.Kind switch
@@ -439,6 +439,8 @@ public partial class MainViewModel : ViewModelBase
     public string FreeSpaceText => _snapshot.GameFolder?.FreeBytes is { } free
         ? string.Format(Culture, Strings.FolderFreeSpaceFormat, FormatBytes(free))
         : Strings.FreeSpaceUnknown;
+
+    public bool HasFreeSpace => _snapshot.GameFolder?.FreeBytes is not null;
 
     public bool IsLowSpace => _snapshot.GameFolder?.LowSpace ?? false;
 
@@ -471,10 +473,10 @@ public partial class MainViewModel : ViewModelBase
         if (_engine is null || _window is null || !MainButtonEnabled || !ShowMainButton || !_snapshot.Started) return;
         switch (_snapshot.State)
         {
-            case ReadinessState.ChooseGameFolder:
+            case ReadinessState.ChooseFolder:
                 await ChangeFolderAsync();
                 break;
-            case ReadinessState.AutomaticClosedRepair:
+            case ReadinessState.RecoveryPending:
             case ReadinessState.Install:
             case ReadinessState.Repair:
             case ReadinessState.Update:
@@ -482,7 +484,7 @@ public partial class MainViewModel : ViewModelBase
                 // engine decides the work from its own state.
                 await _engine.InstallAsync(default);
                 break;
-            case ReadinessState.ReadyToPlay:
+            case ReadinessState.Play:
                 // The first start asks for confirmation once; declining starts nothing.
                 if (_snapshot.FirstStartNoticeOwed)
                 {
@@ -639,13 +641,13 @@ public partial class MainViewModel : ViewModelBase
 
     // The play failure kinds that mean the game did not start on this attempt; these offer a verify rather than a retry.
     private static bool IsFailedStart(EngineFailure failure) =>
-        failure.Play is PlayFailureKind.UpdateApplying or PlayFailureKind.VerifyRequired or PlayFailureKind.LocalCheckInconclusive or PlayFailureKind.AnotherClientRunning;
+        failure.Play is PlayFailureKind.PatcherFailed or PlayFailureKind.PatcherTimedOut or PlayFailureKind.PatcherNotStarted;
 
     // The one sentence for a failure; FailureText and ErrorMessage both build from it, so they cannot say different things.
     // Files leaves out its path when asked to: the error block renders the path on its own line.
     private static string Describe(EngineFailure failure, bool withPath = true)
     {
-        if (failure.Context == FailureContext.ReleaseCheckback) return Strings.ReasonNoRelease;
+        if (failure.Context == FailureContext.Release) return Strings.ReasonNoRelease;
         if (IsFailedStart(failure)) return Strings.FailureGameDidNotStart;
         if (failure.Play == PlayFailureKind.KitRemoved) return Strings.FailureKitRemoved;
         return failure.Kind switch
@@ -662,7 +664,7 @@ public partial class MainViewModel : ViewModelBase
     private static string RefusalText(FolderRefusal refusal) => refusal switch
     {
         FolderRefusal.DriveRoot => Strings.FolderRefusedDriveRoot,
-        FolderRefusal.LauncherData => Strings.FolderRefusedLauncherData,
+        FolderRefusal.InsideLauncherData => Strings.FolderRefusedLauncherData,
         FolderRefusal.NotEmpty => Strings.FolderRefusedNotEmpty,
         FolderRefusal.NotWritable => Strings.FolderRefusedNotWritable,
         FolderRefusal.NotEnoughSpace => Strings.FolderRefusedSpace,
@@ -671,14 +673,14 @@ public partial class MainViewModel : ViewModelBase
 
     private static string Step(OperationStep step) => step switch
     {
-        OperationStep.Download => Strings.StepDownloading,
-        OperationStep.ApplyUpdate => Strings.StepApplying,
-        OperationStep.PostUpdateActions => Strings.StepFinishing,
-        OperationStep.DownloadKit => Strings.StepKit,
-        OperationStep.WriteClientConfiguration => Strings.StepConfig,
-        OperationStep.ExitRecord => Strings.StepDryRun,
-        OperationStep.Verify => Strings.StepVerifying,
-        OperationStep.LaunchGame => Strings.StepStartingGame,
+        OperationStep.Downloading => Strings.StepDownloading,
+        OperationStep.Applying => Strings.StepApplying,
+        OperationStep.Finishing => Strings.StepFinishing,
+        OperationStep.Kit => Strings.StepKit,
+        OperationStep.Config => Strings.StepConfig,
+        OperationStep.DryRun => Strings.StepDryRun,
+        OperationStep.Verifying => Strings.StepVerifying,
+        OperationStep.StartingGame => Strings.StepStartingGame,
         _ => Strings.StepChecking
     };
 

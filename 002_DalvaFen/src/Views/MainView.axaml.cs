@@ -17,6 +17,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DalvaFen.Resources;
 using DalvaFen.ViewModels;
@@ -42,6 +43,32 @@ public partial class MainView : UserControl
         // child button marked it handled; interactive sources are filtered out in the handler.
         AddHandler(InputElement.PointerPressedEvent,
             TitleBarPointerPressed, handledEventsToo: true);
+        // The window draws no system buttons, so the title bar's own buttons do their work.
+        MinimizeButton.Click += (_, _) => WithWindow(w => w.WindowState = WindowState.Minimized);
+        MaximizeButton.Click += (_, _) => WithWindow(w => w.WindowState =
+            w.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized);
+        CloseButton.Click += (_, _) => WithWindow(w => w.Close());
+    }
+
+    /// <summary>The control that takes the keyboard focus when the window opens.</summary>
+    public Control InitialFocus => MainButton;
+
+    private void WithWindow(Action<Window> action)
+    {
+        if (TopLevel.GetTopLevel(this) is Window window)
+            action(window);
+    }
+
+    /// <summary>Whether a press on <paramref name="source"/> belongs to a control rather than to the window.</summary>
+    private bool IsInteractive(Control source)
+    {
+        for (Visual? visual = source; visual is not null && visual != this; visual = visual.GetVisualParent())
+        {
+            if (visual is Button or TextBox or SelectableTextBlock or ScrollBar or MenuItem or ToggleButton)
+                return true;
+        }
+
+        return false;
     }
 
     // TitleBar 拖拽（无边框窗口）
@@ -207,10 +234,10 @@ public partial class MainView : UserControl
 
         var noticeList = new StackPanel { Spacing = 12 };
         notices.Child = noticeList;
-        noticeList.Children.Add(CreateNotice("caution", "ShowConnectivityNotice", "ConnectivityNotice", AutomationLiveSetting.Polite));
-        noticeList.Children.Add(CreateNotice("caution", "ShowStorageNotice", "StorageNotice", null));
-        noticeList.Children.Add(CreateNotice("critical", "ShowBlockedNotice", "BlockedNotice", AutomationLiveSetting.Assertive));
-        noticeList.Children.Add(CreateNotice("caution", "ShowUpdateNotice", "UpdateNotice", null));
+        noticeList.Children.Add(CreateNotice("caution", "ShowUpdateCheckNotice", "UpdateCheckNoticeText", AutomationLiveSetting.Polite));
+        noticeList.Children.Add(CreateNotice("caution", "IsLowSpace", "LowSpaceText", null));
+        noticeList.Children.Add(CreateNotice("critical", "HasFolderMessage", "FolderMessage", AutomationLiveSetting.Assertive));
+        noticeList.Children.Add(CreateNotice("caution", "HasReleaseProblem", "ReleaseProblemText", null));
 
         // Dock
         var dock = new DockColumn();
@@ -220,12 +247,12 @@ public partial class MainView : UserControl
 
         var errorBlock = new Border();
         errorBlock.Classes.Add("errorBlock");
-        errorBlock.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        errorBlock.Bind(Visual.IsVisibleProperty, new Binding("ShowErrorBlock"));
         errorBlock.Bind(AutomationProperties.NameProperty, new Binding("ErrorTitle"));
         AutomationProperties.SetAccessibilityView(errorBlock, AccessibilityView.Control);
         AutomationProperties.SetControlTypeOverride(errorBlock, AutomationControlType.Group);
         AutomationProperties.SetLiveSetting(errorBlock, AutomationLiveSetting.Assertive);
-        errorBlock.Bind(ToolTip.TipProperty, new Binding("ErrorDetails"));
+        errorBlock.Bind(ToolTip.TipProperty, new Binding("ErrorDetail"));
         dock.Children.Add(errorBlock);
 
         var errorContent = new StackPanel { Spacing = 8 };
@@ -262,8 +289,8 @@ public partial class MainView : UserControl
         errorContent.Children.Add(errorMessage);
 
         var errorHint = new SelectableTextBlock();
-        errorHint.Bind(TextBlock.TextProperty, new Binding("ErrorHint"));
-        errorHint.Bind(Visual.IsVisibleProperty, new Binding("HasErrorHint"));
+        errorHint.Bind(TextBlock.TextProperty, new Binding("ErrorPath"));
+        errorHint.Bind(Visual.IsVisibleProperty, new Binding("HasErrorPath"));
         errorHint.TextWrapping = TextWrapping.Wrap;
         errorHint.Classes.Add("meta");
         errorHint.Classes.Add("tertiary");
@@ -271,9 +298,9 @@ public partial class MainView : UserControl
 
         var errorActions = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         errorContent.Children.Add(errorActions);
-        errorActions.Children.Add(CreateCommandButton("ButtonRetry", Strings.ButtonRetry, "CanRetry", "RetryCommand", "ghost"));
-        errorActions.Children.Add(CreateCommandButton("ButtonVerifyFiles", Strings.ButtonVerifyFiles, "ShowVerifyFilesAction", "VerifyFilesCommand", "ghost"));
-        errorActions.Children.Add(CreateCommandButton("ButtonOpenLog", Strings.ButtonOpenLog, null, "OpenLogCommand", "ghost"));
+        errorActions.Children.Add(CreateCommandButton("ButtonRetry", Strings.ButtonRetry, "ErrorCanRetry", "RetryCommand", "ghost"));
+        errorActions.Children.Add(CreateCommandButton("ButtonVerifyFiles", Strings.ButtonVerifyFiles, "ErrorCanVerify", "VerifyCommand", "ghost"));
+        errorActions.Children.Add(CreateCommandButton("ButtonOpenLog", Strings.ButtonOpenLog, null, "OpenErrorLogCommand", "ghost"));
 
         var dockPanel = new Border();
         dockPanel.Classes.Add("dock");
@@ -295,16 +322,16 @@ public partial class MainView : UserControl
         var realmName = new TextBlock();
         realmName.Classes.Add("panelTitle");
         realmName.Classes.Add("display");
-        realmName.Bind(TextBlock.TextProperty, new Binding("RealmName") { Converter = Caps.Converter });
+        realmName.Bind(TextBlock.TextProperty, new Binding("RealmTitle") { Converter = Caps.Converter });
         realmName.TextTrimming = TextTrimming.CharacterEllipsis;
         realmHeader.Children.Add(realmName);
 
         var realmDetail = new TextBlock();
         realmDetail.Classes.Add("caption");
         realmDetail.Classes.Add("secondary");
-        realmDetail.Bind(TextBlock.TextProperty, new Binding("RealmDetail"));
+        realmDetail.Bind(TextBlock.TextProperty, new Binding("FolderText"));
         realmDetail.TextTrimming = TextTrimming.CharacterEllipsis;
-        realmDetail.Bind(ToolTip.TipProperty, new Binding("RealmDetail"));
+        realmDetail.Bind(ToolTip.TipProperty, new Binding("FolderText"));
         realmHeader.Children.Add(realmDetail);
 
         // Status
@@ -323,7 +350,7 @@ public partial class MainView : UserControl
 
         var statusText = new TextBlock();
         Grid.SetColumn(statusText, 1);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("Headline"));
         statusText.TextWrapping = TextWrapping.Wrap;
         statusText.Classes.Add("status");
         BindSeverity(statusText);
@@ -331,8 +358,8 @@ public partial class MainView : UserControl
         statusLine.Children.Add(statusText);
 
         var statusDetail = new TextBlock();
-        statusDetail.Bind(TextBlock.TextProperty, new Binding("StatusDetail"));
-        statusDetail.Bind(Visual.IsVisibleProperty, new Binding("HasStatusDetail"));
+        statusDetail.Bind(TextBlock.TextProperty, new Binding("Description"));
+        statusDetail.Bind(Visual.IsVisibleProperty, new Binding("HasDescription"));
         statusDetail.Classes.Add("caption");
         statusDetail.Classes.Add("secondary");
         statusDetail.TextWrapping = TextWrapping.Wrap;
@@ -340,7 +367,7 @@ public partial class MainView : UserControl
 
         // Progress
         var progress = new StackPanel { Spacing = 8 };
-        progress.Bind(Visual.IsVisibleProperty, new Binding("IsProgressVisible"));
+        progress.Bind(Visual.IsVisibleProperty, new Binding("ShowProgress"));
         dockContent.Children.Add(progress);
 
         var progressHeader = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
@@ -348,7 +375,7 @@ public partial class MainView : UserControl
 
         var progressLabel = new TextBlock();
         progressLabel.Classes.Add("caption");
-        progressLabel.Bind(TextBlock.TextProperty, new Binding("ProgressLabel"));
+        progressLabel.Bind(TextBlock.TextProperty, new Binding("StepText"));
         progressLabel.TextWrapping = TextWrapping.Wrap;
         progressHeader.Children.Add(progressLabel);
 
@@ -356,7 +383,7 @@ public partial class MainView : UserControl
         Grid.SetColumn(progressPercent, 1);
         progressPercent.Classes.Add("caption");
         progressPercent.Classes.Add("strong");
-        progressPercent.Bind(TextBlock.TextProperty, new Binding("ProgressPercentText"));
+        progressPercent.Bind(TextBlock.TextProperty, new Binding("PercentText"));
         progressHeader.Children.Add(progressPercent);
 
         var progressBar = new ProgressBar();
@@ -364,33 +391,33 @@ public partial class MainView : UserControl
         progressBar.BindClass("paused", new Binding("IsPaused"), null);
         progressBar.Minimum = 0;
         progressBar.Maximum = 100;
-        progressBar.Bind(RangeBase.ValueProperty, new Binding("ProgressValue"));
-        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsProgressIndeterminate"));
+        progressBar.Bind(RangeBase.ValueProperty, new Binding("ProgressPercent"));
+        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("ProgressIndeterminate"));
         AutomationProperties.SetName(progressBar, Strings.ProgressName);
         progress.Children.Add(progressBar);
 
         var progressDetails = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
-        progressDetails.Bind(Visual.IsVisibleProperty, new Binding("HasProgressDetails"));
+        progressDetails.Bind(Visual.IsVisibleProperty, new Binding("HasTimeLeft"));
         progress.Children.Add(progressDetails);
 
         var progressDetail = new TextBlock();
         progressDetail.Classes.Add("meta");
         progressDetail.Classes.Add("secondary");
-        progressDetail.Bind(TextBlock.TextProperty, new Binding("ProgressDetail"));
+        progressDetail.Bind(TextBlock.TextProperty, new Binding("SpeedText"));
         progressDetail.TextWrapping = TextWrapping.Wrap;
         progressDetails.Children.Add(progressDetail);
 
         var progressEta = new TextBlock();
         Grid.SetColumn(progressEta, 1);
         progressEta.Classes.Add("meta");
-        progressEta.Bind(TextBlock.TextProperty, new Binding("ProgressEta"));
+        progressEta.Bind(TextBlock.TextProperty, new Binding("TimeLeftText"));
         progressDetails.Children.Add(progressEta);
 
         var progressNote = new TextBlock();
         progressNote.Classes.Add("meta");
         progressNote.Classes.Add("secondary");
-        progressNote.Bind(TextBlock.TextProperty, new Binding("ProgressNote"));
-        progressNote.Bind(Visual.IsVisibleProperty, new Binding("HasProgressNote"));
+        progressNote.Bind(TextBlock.TextProperty, new Binding("ProgressAmountText"));
+        progressNote.Bind(Visual.IsVisibleProperty, new Binding("HasBytes"));
         progress.Children.Add(progressNote);
 
         // Actions
@@ -408,16 +435,16 @@ public partial class MainView : UserControl
         MainButton.Classes.Add("primary");
         MainButton.Classes.Add("accent");
         MainButton.Bind(Visual.IsVisibleProperty, new Binding("ShowMainButton"));
-        MainButton.Bind(InputElement.IsEnabledProperty, new Binding("IsMainButtonEnabled"));
+        MainButton.Bind(InputElement.IsEnabledProperty, new Binding("MainButtonEnabled"));
         MainButton.IsDefault = true;
         MainButton.Bind(ContentControl.ContentProperty, new Binding("MainButtonText") { Converter = Caps.Converter });
         MainButton.Bind(AutomationProperties.NameProperty, new Binding("MainButtonText"));
         MainButton.Bind(Button.CommandProperty, new Binding("MainActionCommand"));
         primaryActions.Children.Add(MainButton);
 
-        primaryActions.Children.Add(CreateCommandButton("ButtonResume", Strings.ButtonResume, "ShowResumeButton", "TogglePauseCommand", "primary", "accent"));
-        primaryActions.Children.Add(CreateCommandButton("ButtonPause", Strings.ButtonPause, "ShowPauseButton", "TogglePauseCommand", "primary", "ghost"));
-        primaryActions.Children.Add(CreateCommandButton("ButtonCancel", Strings.ButtonCancel, "ShowCancelButton", "CancelCommand", "primary", "ghost"));
+        primaryActions.Children.Add(CreateCommandButton("ButtonResume", Strings.ButtonResume, "ShowResume", "PauseResumeCommand", "primary", "accent"));
+        primaryActions.Children.Add(CreateCommandButton("ButtonPause", Strings.ButtonPause, "ShowPause", "PauseResumeCommand", "primary", "ghost"));
+        primaryActions.Children.Add(CreateCommandButton("ButtonCancel", Strings.ButtonCancel, "ShowCancelInSlot", "CancelCommand", "primary", "ghost"));
 
         MoreButton = new Button { Name = "MoreButton" };
         nameScope.Register("MoreButton", MoreButton);
@@ -428,8 +455,8 @@ public partial class MainView : UserControl
         AutomationProperties.SetName(MoreButton, Strings.ButtonMore);
 
         var moreMenu = new MenuFlyout { Placement = PlacementMode.TopEdgeAlignedRight };
-        moreMenu.Items.Add(CreateMenuItem("ButtonVerifyFiles", Strings.ButtonVerifyFiles, "VerifyFilesCommand", "CanVerifyFiles"));
-        moreMenu.Items.Add(CreateMenuItem("ButtonOpenGameFolder", Strings.ButtonOpenGameFolder, "OpenGameFolderCommand", "CanOpenGameFolder"));
+        moreMenu.Items.Add(CreateMenuItem("ButtonVerifyFiles", Strings.ButtonVerifyFiles, "VerifyCommand", "CanVerify"));
+        moreMenu.Items.Add(CreateMenuItem("ButtonOpenGameFolder", Strings.ButtonOpenGameFolder, "OpenGameFolderCommand", "HasGameFolder"));
         moreMenu.Items.Add(CreateMenuItem("ButtonChangeFolder", Strings.ButtonChangeFolder, "ChangeFolderCommand"));
         moreMenu.Items.Add(new Separator());
         moreMenu.Items.Add(CreateMenuItem("ButtonSettings", Strings.ButtonSettings, "OpenSettingsCommand"));
@@ -449,14 +476,14 @@ public partial class MainView : UserControl
         actionRow.Children.Add(MoreButton);
 
         var actionHint = new TextBlock();
-        actionHint.Bind(TextBlock.TextProperty, new Binding("ActionHint"));
-        actionHint.Bind(Visual.IsVisibleProperty, new Binding("HasActionHint"));
+        actionHint.Bind(TextBlock.TextProperty, new Binding("MainButtonReason"));
+        actionHint.Bind(Visual.IsVisibleProperty, new Binding("HasMainButtonReason"));
         actionHint.Classes.Add("caption");
         actionHint.Classes.Add("secondary");
         actionHint.TextWrapping = TextWrapping.Wrap;
         actions.Children.Add(actionHint);
 
-        var cancelLink = CreateCommandButton("ButtonCancel", Strings.ButtonCancel, "ShowCancelLink", "CancelCommand", "ghost");
+        var cancelLink = CreateCommandButton("ButtonCancel", Strings.ButtonCancel, "ShowCancelBelow", "CancelCommand", "ghost");
         cancelLink.HorizontalAlignment = HorizontalAlignment.Stretch;
         actions.Children.Add(cancelLink);
 
@@ -468,11 +495,11 @@ public partial class MainView : UserControl
         dockContent.Children.Add(footer);
 
         var footerText = new TextBlock();
-        footerText.Bind(TextBlock.TextProperty, new Binding("FooterText"));
+        footerText.Bind(TextBlock.TextProperty, new Binding("FreeSpaceText"));
         footerText.TextWrapping = TextWrapping.Wrap;
         footerText.Classes.Add("meta");
-        footerText.BindClass("secondary", new Binding("!HasFooterEmphasis"), null);
-        footerText.BindClass("caution", new Binding("ShowUpdateNotice"), null);
+        footerText.BindClass("secondary", new Binding("!IsLowSpace"), null);
+        footerText.BindClass("caution", new Binding("HasReleaseProblem"), null);
         footer.Child = footerText;
 
         // Chips
@@ -495,8 +522,8 @@ public partial class MainView : UserControl
 
         var connectionDot = new Ellipse();
         connectionDot.Classes.Add("dot");
-        connectionDot.BindClass("neutral", new Binding("!IsOnline"), null);
-        connectionDot.BindClass("caution", new Binding("IsDegraded"), null);
+        connectionDot.BindClass("neutral", new Binding("!IsConnectionOnline"), null);
+        connectionDot.BindClass("caution", new Binding("IsConnectionFailed"), null);
         connectionContent.Children.Add(connectionDot);
 
         var connectionText = new TextBlock();
@@ -607,9 +634,9 @@ public partial class MainView : UserControl
 
     private static void BindSeverity(StyledElement element)
     {
-        element.BindClass("neutral", new Binding("IsStatusNeutral"), null);
-        element.BindClass("caution", new Binding("IsStatusCaution"), null);
-        element.BindClass("critical", new Binding("IsStatusCritical"), null);
+        element.BindClass("neutral", new Binding("IsToneNeutral"), null);
+        element.BindClass("caution", new Binding("IsToneCaution"), null);
+        element.BindClass("critical", new Binding("IsToneCritical"), null);
     }
 
     private static Ellipse CreateMenuDot()

@@ -1,0 +1,9 @@
+namespace DalvaFen.ViewModels;
+
+/// <summary>The sections of the settings window.</summary>
+public enum SettingsSection
+{
+    Launcher,
+    Downloads,
+    Game,
+}
