@@ -13,7 +13,6 @@ using Microsoft.Extensions.Time.Testing;
 namespace DalvaFen.Tests;
 
 /// <summary>One short test per job, through the engine the program composes, against the stand-in host.</summary>
-[Collection(nameof(JobTests))]
 public class JobTests
 {
     [Fact]
