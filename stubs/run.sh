@@ -11,7 +11,7 @@ port=${PORT:-8080}
 publish() {
   local release=$1 input=$run/input$1
   for stub in Game Patcher; do
-    dotnet publish "$root/stubs/$stub" -c Release -r linux-x64 --self-contained false \
+    dotnet publish "$root/stubs/$stub" -c Release --use-current-runtime --self-contained false \
       -p:PublishSingleFile=true -o "$run/bin/$stub" -v quiet -nologo >/dev/null
   done
   rm -rf "$input" && cp -r "$root/stubs/sample/release$release" "$input"

@@ -1,6 +1,7 @@
 // Stand-in for the content host (a server that cannot be had here).
-//   publish INPUT OUTPUT [--channel stable] [--port 8080] [--data-root DIR]
-//       publishes INPUT as a release in OUTPUT and writes OUTPUT/launcher.json for the launcher
+//   publish INPUT OUTPUT [--channel stable] [--port 8080] [--data-root DIR] [--launcher DIR]
+//       publishes INPUT as a release in OUTPUT and writes OUTPUT/launcher.json for the launcher;
+//       --launcher names the output folder of a `vpk pack` run, whose feed and full package are published
 //   serve OUTPUT [--port 8080]
 //       serves OUTPUT on 127.0.0.1 until stopped
 using System.Text.Json.Nodes;
@@ -17,7 +18,7 @@ switch (args.FirstOrDefault())
 {
     case "publish" when args.Length >= 3:
         var channel = Option("--channel", "stable");
-        var key = ReleasePublisher.Publish(args[1], args[2], channel);
+        var key = ReleasePublisher.Publish(args[1], args[2], channel, Option("--launcher", "") is { Length: > 0 } packed ? packed : null);
         var setting = new JsonObject
         {
             ["host"] = $"http://127.0.0.1:{port}/",
@@ -44,6 +45,6 @@ switch (args.FirstOrDefault())
 
         return 0;
     default:
-        Console.Error.WriteLine("usage: publish INPUT OUTPUT [--channel C] [--port P] [--data-root DIR] | serve OUTPUT [--port P]");
+        Console.Error.WriteLine("usage: publish INPUT OUTPUT [--channel C] [--port P] [--data-root DIR] [--launcher DIR] | serve OUTPUT [--port P]");
         return 2;
 }

@@ -17,7 +17,9 @@ public static class ReleasePublisher
     public const string KeyFolder = ".key";
 
     /// <summary>Publishes the release and returns the base64 public key its manifests are signed with.</summary>
-    public static string Publish(string input, string output, string channel)
+    /// <param name="packed">The output folder of a <c>vpk pack</c> run whose feed and full package are published with the
+    /// launcher manifest, or <c>null</c> for placeholder launcher packages.</param>
+    public static string Publish(string input, string output, string channel, string? packed = null)
     {
         var release = JsonNode.Parse(File.ReadAllText(Path.Combine(input, "release.json")))!.AsObject();
         using var key = LoadOrCreateKey(output);
@@ -49,7 +51,9 @@ public static class ReleasePublisher
             ["sequence"] = release["sequence"]!.GetValue<long>(),
             ["version"] = launcherRelease["version"]!.GetValue<string>(),
             ["minimumVersion"] = launcherRelease["minimumVersion"]!.GetValue<string>(),
-            ["fullPackage"] = Package(launcherRelease["fullPackage"]!.GetValue<string>(), output, channel),
+            ["fullPackage"] = packed is null
+                ? Package(launcherRelease["fullPackage"]!.GetValue<string>(), output, channel)
+                : PackedPackage(packed, launcherRelease["version"]!.GetValue<string>(), output, channel),
             ["setup"] = Package(launcherRelease["setup"]!.GetValue<string>(), output, channel),
         };
         Sign(client, Path.Combine(output, channel, "client"), key);
@@ -113,12 +117,32 @@ public static class ReleasePublisher
         return (sha, bytes.LongLength);
     }
 
-    /// <summary>A launcher package named in the launcher manifest, placed in the feed folder.</summary>
-    private static JsonObject Package(string name, string output, string channel)
+    /// <summary>
+    /// Copies the Velopack feed files of a <c>vpk pack</c> output folder and the full package of
+    /// <paramref name="version"/> they list into the feed folder.
+    /// </summary>
+    private static JsonObject PackedPackage(string packed, string version, string output, string channel)
     {
         var folder = Path.Combine(output, channel, "launcher");
         Directory.CreateDirectory(folder);
-        var bytes = Encoding.UTF8.GetBytes("launcher package " + name);
+        string? name = null;
+        foreach (var feed in Directory.EnumerateFiles(packed, "releases.*.json"))
+        {
+            File.Copy(feed, Path.Combine(folder, Path.GetFileName(feed)), overwrite: true);
+            name ??= JsonNode.Parse(File.ReadAllText(feed))!["Assets"]!.AsArray()
+                .FirstOrDefault(a => (string?)a!["Type"] == "Full" && (string?)a["Version"] == version)?["FileName"]?.GetValue<string>();
+        }
+
+        return Package(name ?? throw new InvalidOperationException($"{packed} holds no full package of launcher {version}"),
+            output, channel, File.ReadAllBytes(Path.Combine(packed, name)));
+    }
+
+    /// <summary>A launcher package named in the launcher manifest, placed in the feed folder.</summary>
+    private static JsonObject Package(string name, string output, string channel, byte[]? bytes = null)
+    {
+        var folder = Path.Combine(output, channel, "launcher");
+        Directory.CreateDirectory(folder);
+        bytes ??= Encoding.UTF8.GetBytes("launcher package " + name);
         File.WriteAllBytes(Path.Combine(folder, name), bytes);
         return new JsonObject { ["name"] = name, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes)), ["size"] = bytes.Length };
     }

@@ -2,6 +2,7 @@ using DalvaFen.Core.Manifests;
 using DalvaFen.Core.SelfUpdate;
 using Microsoft.Extensions.Logging.Abstractions;
 using Velopack;
+using Velopack.Logging;
 
 namespace DalvaFen.Tests;
 
@@ -66,5 +67,36 @@ public class SelfUpdateTests
         Assert.Equal(SelfUpdateStatus.Applying, (await updater.ApplyAndRestartAsync(Manifest(), default)).Status);
         Assert.Same(gateway.PendingRestart, gateway.Applied);
         File.Delete(gateway.PackagePath);
+    }
+
+    [Fact]
+    public async Task The_checked_source_drops_deltas_refuses_an_unnamed_entry_unfetched_and_deletes_a_package_that_differs()
+    {
+        var root = Directory.CreateTempSubdirectory("dalvafen-").FullName;
+        var served = Path.Combine(root, "DalvaFen-full.nupkg");
+        File.WriteAllBytes(served, "PACKAGE"u8.ToArray());
+        string Entry(string type) => $$"""{"PackageId":"DalvaFen","Version":"2.0.0","Type":"{{type}}","FileName":"DalvaFen-full.nupkg","Size":7}""";
+        File.WriteAllText(Path.Combine(root, "releases.linux.json"), $$"""{"Assets":[{{Entry("Full")}},{{Entry("Delta")}}]}""");
+        using var server = new Stubs.ContentHost.ContentServer(root);
+        var manifest = Manifest();
+        Assert.True(LauncherVersion.TryParse(manifest.Version, out var version));
+        var source = new ManifestCheckedWebSource(server.Address, new ExpectedPackage(version, manifest.FullPackage));
+        var logger = new NullVelopackLogger();
+        var local = Path.Combine(root, "local.nupkg");
+
+        var feed = await source.GetReleaseFeed(logger, "DalvaFen", "linux");
+        Assert.Equal(VelopackAssetType.Full, Assert.Single(feed.Assets).Type);
+
+        await Assert.ThrowsAsync<PackageCheckException>(() => source.DownloadReleaseEntry(logger, Offer(name: "Other-full.nupkg").TargetFullRelease, local, null, default));
+        Assert.False(File.Exists(local));
+
+        var refused = await Assert.ThrowsAsync<PackageCheckException>(() => source.DownloadReleaseEntry(logger, feed.Assets[0], local, null, default));
+        Assert.Contains("SHA-256", refused.Message);
+        Assert.False(File.Exists(local));
+
+        File.WriteAllBytes(served, PackageBytes);
+        await source.DownloadReleaseEntry(logger, feed.Assets[0], local, null, default);
+        Assert.Equal(PackageBytes, File.ReadAllBytes(local));
+        Directory.Delete(root, true);
     }
 }
