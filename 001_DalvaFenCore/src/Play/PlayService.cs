@@ -311,7 +311,12 @@ public sealed class PlayService : IPlayService, IDisposable
         // Cancel must come before Dispose, because cancelling a disposed source throws
         // ObjectDisposedException.
         _lifetime.Cancel();
-        _lifetime.Dispose();
-        _gate.Dispose();
+        // A play or dry run still in flight reads the lifetime token and releases the gate later,
+        // so both are disposed only when no call holds the gate.
+        if (_gate.Wait(0))
+        {
+            _lifetime.Dispose();
+            _gate.Dispose();
+        }
     }
 }

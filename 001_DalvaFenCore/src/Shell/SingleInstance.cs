@@ -173,7 +173,9 @@ public static class SingleInstance
             finally
             {
                 // The listener disposes the handles it waits on only after its last wait, so
-                // Dispose never closes a handle mid-wait.
+                // Dispose never closes a handle mid-wait. A loop left through the disposed check
+                // waits for Dispose to set stop first, so that Set never meets a closed handle.
+                this._stop.WaitOne();
                 this._stop.Dispose();
                 this._activate?.Dispose();
             }

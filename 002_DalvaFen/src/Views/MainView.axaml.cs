@@ -546,7 +546,8 @@ public partial class MainView : UserControl
     {
         // Assets resolve inside the DalvaFen assembly, so path must begin with "/". A missing
         // asset throws while the view is being built.
-        return new Bitmap(AssetLoader.Open(new Uri("avares://DalvaFen" + path)));
+        using var stream = AssetLoader.Open(new Uri("avares://DalvaFen" + path));
+        return new Bitmap(stream);
     }
 
     private static void BindResource(StyledElement target, AvaloniaProperty property, string key)
