@@ -91,7 +91,7 @@ public sealed class PlayService : IPlayService, IDisposable
             var kind = run.TimedOut
                 ? PlayFailureKind.PatcherTimedOut
                 : PlayFailureKind.PatcherFailed;
-            // A game appeared even though the patcher failed. The outcome is Running, but the
+            // A game appeared even though the patcher failed. The outcome is Started, but the
             // failure kind is kept.
             if (session is not null)
             {
