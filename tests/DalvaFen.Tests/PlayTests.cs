@@ -123,7 +123,8 @@ public class PlayTests : IDisposable
         var patcher = Path.Combine(directory, "wow-patcher.exe");
         File.SetLastWriteTimeUtc(patcher, DateTime.UtcNow.AddHours(1));
         Assert.Equal(KitStatus.Ready, (await store.QuickCheckAsync("kit1", kit, default)).Status);
-        Assert.Contains(File.GetLastWriteTimeUtc(patcher).ToString("O"), File.ReadAllText(Path.Combine(directory, KitStore.RecordFileName)));
+        var record = System.Text.Json.JsonSerializer.Deserialize(File.ReadAllBytes(Path.Combine(directory, KitStore.RecordFileName)), PlayJsonContext.Default.KitRecord)!;
+        Assert.Equal(File.GetLastWriteTimeUtc(patcher), record.Files.Single(f => f.Path == "wow-patcher.exe").LastWriteUtc);
 
         File.WriteAllText(patcher, "PATCHER");
         Assert.Equal(KitStatus.Changed, (await store.QuickCheckAsync("kit1", kit, default)).Status);
