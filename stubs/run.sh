@@ -30,4 +30,4 @@ dotnet build "$root/stubs/ContentHost" -v quiet -nologo >/dev/null
 dotnet run --no-build --project "$root/stubs/ContentHost" -- serve "$run/host" --port "$port" &
 host=$!
 trap 'kill $host 2>/dev/null' EXIT
-dotnet run --project "$root/002_DalvaFen" -- --config "$run/host/launcher.json"
+dotnet run --project "$root/DalvaFen" -- --config "$run/host/launcher.json"

@@ -28,7 +28,7 @@ cp "$run/bin/Patcher/Patcher" "$run/input/kit/wow-patcher.exe"
 # The first publish makes the signing key and the launcher.json each packed launcher carries.
 host publish "$run/input" "$run/host" --port "$port" --data-root "$run/data"
 for version in 1.0.0 2.0.0; do
-  dotnet publish "$root/002_DalvaFen" -c Release --use-current-runtime --self-contained -p:Version=$version \
+  dotnet publish "$root/DalvaFen" -c Release --use-current-runtime --self-contained -p:Version=$version \
     -o "$run/app$version" -v quiet -nologo >/dev/null
   cp "$run/host/launcher.json" "$run/app$version/"
   "$vpk" pack -u DalvaFen -v $version -p "$run/app$version" -e DalvaFen -o "$run/packed$version" >/dev/null
