@@ -1,5 +1,0 @@
-namespace DalvaFen.Views;
-
-using Avalonia.Controls;
-
-public partial class MainView : UserControl;
