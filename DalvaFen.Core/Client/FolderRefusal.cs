@@ -22,28 +22,3 @@ public enum FolderKind
     Installed,
     Interrupted,
 }
-
-/// <summary>Why a manifest path was refused. Unknown paths never become local paths.</summary>
-public enum UnsafePathReason
-{
-    // Syntax and containment
-    Malformed,
-    Escapes,
-
-    // Places the launcher keeps its own data
-    MetaFolder,
-
-    // Links are refused regardless of target
-    ReparsePoint,
-}
-
-/// <summary>What the planner decides to do with one file.</summary>
-public enum PlanAction
-{
-    /// <summary>
-    /// Keep is the zero value, so an action left unset reads as Keep.
-    /// </summary>
-    Keep,
-    Add,
-    Replace,
-}
