@@ -29,7 +29,7 @@ public sealed partial class LauncherEngine
             throw new ReleaseMissingException("No accepted client manifest is available yet.");
         }
 
-        InstallResult result = await _p.Installer.InstallAsync(new InstallRequest(folder, client, ids.FilesId),
+        InstallResult result = await _parts.Installer.InstallAsync(new InstallRequest(folder, client, ids.FilesId),
             new Relay<InstallProgress>(OnInstallProgress), token).ConfigureAwait(false);
         _logger.LogInformation("Installed {Folder}: {Added} added, {Replaced} replaced, {Dropped} dropped",
             folder, result.Added, result.Replaced, result.Dropped);
@@ -40,9 +40,9 @@ public sealed partial class LauncherEngine
         }
 
         SetStep(OperationStep.Kit);
-        await _p.Kits.EnsureAsync(ids.KitId, Group(client, GroupIds.Kit), _p.Downloader,
+        await _parts.Kits.EnsureAsync(ids.KitId, Group(client, GroupIds.Kit), _parts.Downloader,
             new Relay<DownloadProgress>(p => OnDownloadProgress(OperationStep.Kit, p)), token).ConfigureAwait(false);
-        _p.Kits.DeleteOtherKits(ids.KitId);
+        _parts.Kits.DeleteOtherKits(ids.KitId);
 
         SetStep(OperationStep.DryRun);
         await DryRunAsync(client, ids, folder, token).ConfigureAwait(false);

@@ -32,7 +32,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
     /// <summary>The conventional subfolder offered by <see cref="ChooseGameFolderAsync"/>'s callers.</summary>
     public const string SuggestedSubfolderName = "Gardelin";
 
-    private readonly LauncherEngineParts _p;
+    private readonly LauncherEngineParts _parts;
     private readonly LauncherEngineOptions _options;
     private readonly ILogger<LauncherEngine> _logger;
 
@@ -88,14 +88,14 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
     public LauncherEngine(LauncherEngineParts parts, LauncherEngineOptions options, ILogger<LauncherEngine> logger)
     {
-        _p = parts ?? throw new ArgumentNullException(nameof(parts));
+        _parts = parts ?? throw new ArgumentNullException(nameof(parts));
         _options = options ?? throw new ArgumentNullException(nameof(options));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
         // The settings are loaded synchronously, and the speed limit is applied before anything
         // can download.
-        _settings = _p.SettingsStore.Load();
-        _p.Downloader.SpeedLimitBytesPerSecond = _settings.DownloadSpeedLimitBytesPerSecond;
+        _settings = _parts.SettingsStore.Load();
+        _parts.Downloader.SpeedLimitBytesPerSecond = _settings.DownloadSpeedLimitBytesPerSecond;
         lock (_lock)
         {
             // BuildSnapshot expects _lock to be held.
@@ -138,9 +138,9 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
         try
         {
-            ClientManifest? cachedClient = _p.Manifests.LoadCachedClient();
-            LauncherManifest? cachedLauncher = _p.Manifests.LoadCachedLauncher();
-            DryRunRecord? record = _p.DryRuns.Load();
+            ClientManifest? cachedClient = _parts.Manifests.LoadCachedClient();
+            LauncherManifest? cachedLauncher = _parts.Manifests.LoadCachedLauncher();
+            DryRunRecord? record = _parts.DryRuns.Load();
             lock (_lock)
             {
                 SetClient(cachedClient);
@@ -216,7 +216,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             // Pausing before starting makes the new operation begin with Paused already set (see
             // the OperationProgress built in RunOperationAsync). The download then waits for the
             // user's Resume, and the persisted flag stays true.
-            _p.Downloader.Pause();
+            _parts.Downloader.Pause();
             // CancellationToken.None means only Cancel or disposal stops this continued download.
             Forget(InstallAsync(CancellationToken.None));
         }
@@ -253,7 +253,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             last = _lastRefreshAt;
         }
 
-        if (last is null || _p.Time.GetUtcNow() - last >= _options.ActivationRefreshGap)
+        if (last is null || _parts.Time.GetUtcNow() - last >= _options.ActivationRefreshGap)
         {
             Forget(BackgroundRefreshAsync());
         }
@@ -285,7 +285,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
                 return new FolderChoice(null, null);
             }
 
-            FolderCheckResult check = _p.FolderRules.Check(folder);
+            FolderCheckResult check = _parts.FolderRules.Check(folder);
             if (!check.Accepted)
             {
                 string? suggestion = null;
@@ -293,7 +293,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
                 // rules accept the subfolder; otherwise the suggestion is null.
                 if (check.Refusal == FolderRefusal.NotEmpty)
                 {
-                    var sub = _p.FolderRules.Check(Path.Combine(check.Folder, SuggestedSubfolderName));
+                    var sub = _parts.FolderRules.Check(Path.Combine(check.Folder, SuggestedSubfolderName));
                     suggestion = sub.Accepted ? sub.Folder : null;
                 }
 
@@ -396,14 +396,14 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             }
         }
 
-        _p.Downloader.Pause();
+        _parts.Downloader.Pause();
         await UpdateSettingsAsync(s => s with { DownloadsPaused = true }, cancellationToken).ConfigureAwait(false);
         RefreshOperationPause();
     }
 
     public async Task ResumeAsync(CancellationToken cancellationToken)
     {
-        _p.Downloader.Resume();
+        _parts.Downloader.Resume();
         await UpdateSettingsAsync(s => s with { DownloadsPaused = false }, cancellationToken).ConfigureAwait(false);
         RefreshOperationPause();
     }
@@ -413,7 +413,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         // Zero or a negative value means no limit. For example, 0 becomes null and 524288 stays
         // 524288.
         long? limit = bytesPerSecond is > 0 ? bytesPerSecond : null;
-        _p.Downloader.SpeedLimitBytesPerSecond = limit;
+        _parts.Downloader.SpeedLimitBytesPerSecond = limit;
         await UpdateSettingsAsync(s => s with { DownloadSpeedLimitBytesPerSecond = limit }, cancellationToken).ConfigureAwait(false);
         Publish();
     }
@@ -492,7 +492,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             _logger.LogWarning("An operation did not stop within {Wait}; shutting down anyway", _options.ShutdownWait);
         }
 
-        foreach (IDisposable owned in _p.Owned)
+        foreach (IDisposable owned in _parts.Owned)
         {
             try
             {
@@ -534,7 +534,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
                 _operationCts = cts;
                 // Paused starts from the downloader's current state, which is already true when a
                 // paused download is continued.
-                _operation = new OperationProgress(kind, OperationStep.Checking, 0, 0, 0, null, _p.Downloader.IsPaused);
+                _operation = new OperationProgress(kind, OperationStep.Checking, 0, 0, 0, null, _parts.Downloader.IsPaused);
                 // A failure or quick-close notice left by the previous operation is cleared when
                 // any new operation starts.
                 _failure = null;
@@ -582,7 +582,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
                     // Resumes the shared downloader and clears the persisted pause once an install
                     // or update ends in any way. A later restart then never continues a download
                     // that has already stopped.
-                    _p.Downloader.Resume();
+                    _parts.Downloader.Resume();
                     if (Snapshot.DownloadsPaused)
                     {
                         await UpdateSettingsAsync(s => s with { DownloadsPaused = false }, _lifetime.Token).ConfigureAwait(false);
@@ -641,7 +641,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
         SetStep(OperationStep.Verifying);
         (ClientManifest? client, ManifestIdPair? ids) = Current();
-        ClientCheckResult check = await _p.Checker.VerifyAsync(folder, ids?.FilesId, token).ConfigureAwait(false);
+        ClientCheckResult check = await _parts.Checker.VerifyAsync(folder, ids?.FilesId, token).ConfigureAwait(false);
         _logger.LogInformation("Verify of {Folder}: {Status}, problems: {Paths}", folder, check.Status, check.ProblemPaths);
 
         lock (_lock)
@@ -660,7 +660,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             return;
         }
 
-        KitCheckResult kit = await _p.Kits.QuickCheckAsync(ids.KitId, Group(client, "kit"), token).ConfigureAwait(false);
+        KitCheckResult kit = await _parts.Kits.QuickCheckAsync(ids.KitId, Group(client, "kit"), token).ConfigureAwait(false);
         if (kit.Status != KitStatus.Ready)
         {
             _logger.LogInformation("Verify found the kit {Status} ({Path})", kit.Status, kit.Path);
@@ -694,7 +694,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             // example, with a maximum age of ten minutes, a copy fetched fifteen minutes ago is
             // refreshed first.
             refreshFirst = _clientCheck != ManifestCheck.NotReachable &&
-                           (_clientFetchedAt is null || _p.Time.GetUtcNow() - _clientFetchedAt > _options.ClientManifestMaxAge);
+                           (_clientFetchedAt is null || _parts.Time.GetUtcNow() - _clientFetchedAt > _options.ClientManifestMaxAge);
         }
 
         SetStep(OperationStep.StartingGame);
@@ -714,9 +714,9 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         }
 
         (ClientManifest? client, ManifestIdPair? ids) = Current();
-        _p.Downloader.Resume();
+        _parts.Downloader.Resume();
 
-        PlayResult result = await _p.Play.PlayAsync(BuildPlayRequest(client!, ids!, folder), token).ConfigureAwait(false);
+        PlayResult result = await _parts.Play.PlayAsync(BuildPlayRequest(client!, ids!, folder), token).ConfigureAwait(false);
         _logger.LogInformation("Play: {Outcome}, failure {Failure}, exit code {ExitCode}, log {Log}",
             result.Outcome, result.Failure, result.ExitCode, result.LogPath);
         lock (_lock)
@@ -752,7 +752,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
     private async Task<bool> DryRunAsync(ClientManifest client, ManifestIdPair ids, string folder, CancellationToken token)
     {
-        DryRunResult result = await _p.Play.DryRunAsync(BuildPlayRequest(client, ids, folder), token).ConfigureAwait(false);
+        DryRunResult result = await _parts.Play.DryRunAsync(BuildPlayRequest(client, ids, folder), token).ConfigureAwait(false);
         // A Busy result is neither saved nor published, so the earlier record stays in force.
         if (result.Failure == PlayFailureKind.Busy)
         {
@@ -762,7 +762,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         var record = new DryRunRecord(folder, ids.FilesId, ids.KitId, result.Passed, result.LogPath, result.Failure);
         // The record is persisted before it is kept in memory; StartAsync loads it on the next
         // run.
-        _p.DryRuns.Save(record);
+        _parts.DryRuns.Save(record);
 
         lock (_lock)
         {
@@ -836,15 +836,15 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             _refreshing = true;
             // The refresh time is taken at the start of the attempt, so the activation gap counts
             // from the attempt even when a fetch fails.
-            _lastRefreshAt = _p.Time.GetUtcNow();
+            _lastRefreshAt = _parts.Time.GetUtcNow();
         }
         Publish();
 
         try
         {
             // Both fetches are started before either is awaited, so they run concurrently.
-            Task<ManifestRefresh<LauncherManifest>> launcherTask = _p.Manifests.RefreshLauncherAsync(token);
-            Task<ManifestRefresh<ClientManifest>> clientTask = _p.Manifests.RefreshClientAsync(token);
+            Task<ManifestRefresh<LauncherManifest>> launcherTask = _parts.Manifests.RefreshLauncherAsync(token);
+            Task<ManifestRefresh<ClientManifest>> clientTask = _parts.Manifests.RefreshClientAsync(token);
 
             ManifestRefresh<LauncherManifest> launcher = await launcherTask.ConfigureAwait(false);
             ManifestRefresh<ClientManifest> client = await clientTask.ConfigureAwait(false);
@@ -861,7 +861,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
                 // stale copy look fresh.
                 if (client.FetchFailure is null)
                 {
-                    _clientFetchedAt = _p.Time.GetUtcNow();
+                    _clientFetchedAt = _parts.Time.GetUtcNow();
                 }
             }
         }
@@ -889,7 +889,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
     private async Task RefreshClientOnlyAsync(CancellationToken token)
     {
-        ManifestRefresh<ClientManifest> client = await _p.Manifests.RefreshClientAsync(token).ConfigureAwait(false);
+        ManifestRefresh<ClientManifest> client = await _parts.Manifests.RefreshClientAsync(token).ConfigureAwait(false);
         LogRejected("client", client.Rejected);
         lock (_lock)
         {
@@ -897,7 +897,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             _clientCheck = CheckOf(client);
             if (client.FetchFailure is null)
             {
-                _clientFetchedAt = _p.Time.GetUtcNow();
+                _clientFetchedAt = _parts.Time.GetUtcNow();
             }
         }
         Publish();
@@ -915,7 +915,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         {
             return false;
         }
-        UpdateDecision decision = _p.SelfUpdater.Decide(launcher);
+        UpdateDecision decision = _parts.SelfUpdater.Decide(launcher);
         // An invalid manifest is only logged here; whether an update happens rests on
         // UpdateAvailable alone.
         if (decision.Kind == UpdateKind.Invalid)
@@ -929,7 +929,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
         // A run that Velopack did not install cannot self-update, so it carries on with the
         // current version.
-        if (!_p.SelfUpdater.IsInstalled)
+        if (!_parts.SelfUpdater.IsInstalled)
         {
             _logger.LogInformation("Launcher update to {Version} available, but this run was not installed by Velopack; continuing", decision.Target);
             return false;
@@ -946,14 +946,14 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         var applying = false;
         try
         {
-            SelfUpdateResult download = await _p.SelfUpdater.DownloadAsync(launcher, progress: null, token).ConfigureAwait(false);
+            SelfUpdateResult download = await _parts.SelfUpdater.DownloadAsync(launcher, progress: null, token).ConfigureAwait(false);
             if (download.Status != SelfUpdateStatus.Downloaded)
             {
                 _logger.LogWarning("Launcher update not downloaded: {Status} {Message}", download.Status, download.Message);
                 return false;
             }
 
-            SelfUpdateResult apply = await _p.SelfUpdater.ApplyAndRestartAsync(launcher, token).ConfigureAwait(false);
+            SelfUpdateResult apply = await _parts.SelfUpdater.ApplyAndRestartAsync(launcher, token).ConfigureAwait(false);
             applying = apply.Status == SelfUpdateStatus.Applying;
             if (!applying)
             {
@@ -1002,12 +1002,12 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         gameFolder = settings.GameFolder;
         if (gameFolder is not null)
         {
-            folder = _p.FolderRules.Check(gameFolder);
+            folder = _parts.FolderRules.Check(gameFolder);
             if (folder.Accepted)
             {
                 try
                 {
-                    ClientCheckResult quick = await _p.Checker.QuickCheckAsync(folder.Folder, ids?.FilesId, token).ConfigureAwait(false);
+                    ClientCheckResult quick = await _parts.Checker.QuickCheckAsync(folder.Folder, ids?.FilesId, token).ConfigureAwait(false);
                     status = quick.Status;
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
@@ -1020,7 +1020,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
                 // Running processes are probed only for an accepted folder, so running can be true
                 // only when folder is non-null.
-                running = _p.Probe.FindProcessesUnder(folder.Folder).Count > 0;
+                running = _parts.Probe.FindProcessesUnder(folder.Folder).Count > 0;
             }
         }
 
@@ -1029,7 +1029,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         {
             try
             {
-                KitCheckResult kit = await _p.Kits.QuickCheckAsync(ids.KitId, Group(client, "kit"), token).ConfigureAwait(false);
+                KitCheckResult kit = await _parts.Kits.QuickCheckAsync(ids.KitId, Group(client, "kit"), token).ConfigureAwait(false);
                 kitReady = kit.Status == KitStatus.Ready;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -1080,7 +1080,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         {
             // The attach uses the lifetime token only, so the follower ends with the engine rather
             // than with any operation.
-            session = await GameSession.AttachAsync(folder, _p.Probe, options, _logger, _lifetime.Token).ConfigureAwait(false);
+            session = await GameSession.AttachAsync(folder, _parts.Probe, options, _logger, _lifetime.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -1182,7 +1182,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
     private bool LauncherUpdateRequired()
     {
         // If the running version cannot be parsed, no launcher update is ever required.
-        return LauncherVersion.TryParse(_p.SelfUpdater.RunningVersion, out LauncherVersion current) &&
+        return LauncherVersion.TryParse(_parts.SelfUpdater.RunningVersion, out LauncherVersion current) &&
                !LauncherVersionGate.MeetsMinimum(current, _launcher, _client);
     }
 
@@ -1223,14 +1223,14 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             LauncherCheck = _launcherCheck,
             ClientCheck = _clientCheck,
             Release = _client is not null ? ReleaseStatus.Accepted :
-                      _p.HasTrustedKeys ? ReleaseStatus.NoneAccepted : ReleaseStatus.NoTrustedKey,
+                      _parts.HasTrustedKeys ? ReleaseStatus.NoneAccepted : ReleaseStatus.NoTrustedKey,
             FirstStartNoticeOwed = IsNoticeOwed(),
             DownloadsPaused = _settings.DownloadsPaused,
             SpeedLimitBytesPerSecond = _settings.DownloadSpeedLimitBytesPerSecond,
             GameClosedQuickly = _gameClosedQuickly,
             PatcherLogPath = _patcherLog ?? _dryRun?.LogPath,
-            LauncherVersion = _p.SelfUpdater.RunningVersion,
-            LogsDirectory = _p.Paths.LogsDirectory,
+            LauncherVersion = _parts.SelfUpdater.RunningVersion,
+            LogsDirectory = _parts.Paths.LogsDirectory,
             LauncherLogPath = LauncherLogPath(),
         };
     }
@@ -1349,7 +1349,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
                 return;
             }
             // Paused is always taken from the downloader, overriding whatever the change set.
-            _operation = change(_operation) with { Paused = _p.Downloader.IsPaused };
+            _operation = change(_operation) with { Paused = _parts.Downloader.IsPaused };
         }
         Publish();
     }
@@ -1374,7 +1374,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             {
                 // Only IO and access errors are absorbed here; any other exception propagates
                 // after the settings gate is released.
-                await _p.SettingsStore.SaveAsync(next, token).ConfigureAwait(false);
+                await _parts.SettingsStore.SaveAsync(next, token).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -1479,7 +1479,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
     /// The file name follows today's UTC date, so the path changes at UTC midnight.
     /// </summary>
     private string LauncherLogPath() =>
-        Path.Combine(_p.Paths.LogsDirectory, RollingFileLoggerProvider.FileNameFor(DateOnly.FromDateTime(_p.Time.GetUtcNow().UtcDateTime)));
+        Path.Combine(_parts.Paths.LogsDirectory, RollingFileLoggerProvider.FileNameFor(DateOnly.FromDateTime(_parts.Time.GetUtcNow().UtcDateTime)));
 
     // ---------------------------------------------------------------- plumbing
 
@@ -1494,7 +1494,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
 
             // The first tick comes one interval after startup finishes, and each later tick comes
             // one interval after that.
-            _timer = _p.Time.CreateTimer(_ =>
+            _timer = _parts.Time.CreateTimer(_ =>
             {
                 Forget(BackgroundRefreshAsync());
             }, null, _options.RefreshInterval, _options.RefreshInterval);
