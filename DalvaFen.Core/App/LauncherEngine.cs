@@ -660,7 +660,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             return;
         }
 
-        KitCheckResult kit = await _parts.Kits.QuickCheckAsync(ids.KitId, Group(client, "kit"), token).ConfigureAwait(false);
+        KitCheckResult kit = await _parts.Kits.QuickCheckAsync(ids.KitId, Group(client, GroupIds.Kit), token).ConfigureAwait(false);
         if (kit.Status != KitStatus.Ready)
         {
             _logger.LogInformation("Verify found the kit {Status} ({Path})", kit.Status, kit.Path);
@@ -1029,7 +1029,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         {
             try
             {
-                KitCheckResult kit = await _parts.Kits.QuickCheckAsync(ids.KitId, Group(client, "kit"), token).ConfigureAwait(false);
+                KitCheckResult kit = await _parts.Kits.QuickCheckAsync(ids.KitId, Group(client, GroupIds.Kit), token).ConfigureAwait(false);
                 kitReady = kit.Status == KitStatus.Ready;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -1403,8 +1403,8 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         return new PlayRequest(
             folder,
             ids.KitId,
-            Group(client, "kit"),
-            Group(client, "config"),
+            Group(client, GroupIds.Kit),
+            Group(client, GroupIds.Config),
             client.Launch,
             realm);
     }

@@ -37,12 +37,12 @@ public sealed partial class InstallPlanner
     /// </exception>
     public static FileGroup ProgramGroup(ClientManifest manifest)
     {
-        var group = manifest.Group("program")
+        var group = manifest.Group(GroupIds.Program)
                     ?? throw Bad("The client manifest has no program files.");
 
         // A manifest whose program group carried any other policy would install files the
         // protection contract forbids, in a folder named like the game.
-        if (group.Policy != "owned")
+        if (group.Policy != GroupPolicies.Owned)
         {
             // The comparison is ordinal and case-sensitive, so any spelling other than exactly
             // 'owned' is rejected.

@@ -291,7 +291,7 @@ public sealed class StageSwapInstaller : IClientInstaller
             throw new LauncherException(
                 FailureKind.Integrity,
                 $"The new .build.info does not name build {clientBuild} as its one active build.")
-            { Path = ".build.info" };
+            { Path = GamePaths.BuildInfoName };
         }
     }
 

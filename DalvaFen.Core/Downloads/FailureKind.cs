@@ -66,10 +66,10 @@ internal static class FailureClassifier
     private const int ErrorLockViolation = 33;
 
     /// <summary>System error 39 ERROR_HANDLE_DISK_FULL.</summary>
-    private const int ErrorHandleDiskFull = 39;
+    internal const int ErrorHandleDiskFull = 39;
 
     /// <summary>System error 112 ERROR_DISK_FULL.</summary>
-    private const int ErrorDiskFull = 112;
+    internal const int ErrorDiskFull = 112;
 
     /// <summary>POSIX ENOSPC as the low word .NET sets on Unix.</summary>
     private const int PosixNoSpace = 28;

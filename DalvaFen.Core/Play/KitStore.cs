@@ -375,7 +375,7 @@ public sealed class KitStore : IKitStore
     {
         // The low 16 bits of HResult hold the OS error code.
         int code = ex.HResult & 0xFFFF;
-        return code == 39 || code == 112;
+        return code == FailureClassifier.ErrorHandleDiskFull || code == FailureClassifier.ErrorDiskFull;
     }
 
     private static void TryDelete(string path)

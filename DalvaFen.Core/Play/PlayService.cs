@@ -229,7 +229,7 @@ public sealed class PlayService : IPlayService, IDisposable
             _logger.LogWarning(ex, "The manifest's launch data is not usable");
             return Prepared.Fail(PlayFailureKind.InvalidManifest);
         }
-        return new Prepared(new PatcherInvocation(Path.Combine(kitDirectory, "wow-patcher.exe"), arguments, kitDirectory), null);
+        return new Prepared(new PatcherInvocation(Path.Combine(kitDirectory, ManifestAcceptor.PatcherFile), arguments, kitDirectory), null);
     }
 
     private async Task<(PatcherRunResult? Result, PreparedFailure? Failure)> RunToolAsync(
@@ -270,7 +270,7 @@ public sealed class PlayService : IPlayService, IDisposable
         bool InKit(string path) => request.Kit.Files.Any(f => string.Equals(f.Path, path, StringComparison.OrdinalIgnoreCase));
         // Kit paths compare exactly but ignore case, so the patcher counts only when listed at the
         // kit root.
-        if (!InKit("wow-patcher.exe") || !InKit(request.Realm.ServerCert)
+        if (!InKit(ManifestAcceptor.PatcherFile) || !InKit(request.Realm.ServerCert)
             || request.Config.Files.Count != 1
             || string.IsNullOrWhiteSpace(request.Launch.ConfigName) || request.Launch.TimeoutSeconds <= 0)
         {

@@ -695,7 +695,7 @@ public partial class MainViewModel : ViewModelBase
         // negative value falls into the bytes branch.
         return bytes switch
         {
-            < 1024 => string.Format(Culture, Strings.UnitBytes, bytes),
+            < (long)Kilo => string.Format(Culture, Strings.UnitBytes, bytes),
             < (long)Mega => string.Format(Culture, Strings.UnitKilobytes, bytes / Kilo),
             < (long)Giga => string.Format(Culture, Strings.UnitMegabytes, bytes / Mega),
             _ => string.Format(Culture, Strings.UnitGigabytes, bytes / Giga)
