@@ -1,11 +1,11 @@
 namespace DalvaFen.Core.Client
 {
-    using global::System.Text.Json.Serialization;
+    using System.Text.Json.Serialization;
 
     [JsonSourceGenerationOptions(
-        PropertyNamingPolicy = global::System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase,
+        PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
         WriteIndented = true)]
-    [JsonSerializable(typeof(global::DalvaFen.Core.Client.ClientReceipt))]
+    [JsonSerializable(typeof(ClientReceipt))]
     internal sealed partial class ClientReceiptJsonContext : JsonSerializerContext
     {
     }

@@ -120,11 +120,8 @@ internal static class FailureClassifier
     /// </summary>
     public static bool IsFileError(Exception exception)
     {
-        bool result;
-            // True for every IOException, including subclasses and ones that KindOfFileError
-            // reports as Unknown.
-            result = exception is IOException || exception is UnauthorizedAccessException;
-
-        return result;
+        // True for every IOException, including subclasses and ones that KindOfFileError
+        // reports as Unknown.
+        return exception is IOException || exception is UnauthorizedAccessException;
     }
 }

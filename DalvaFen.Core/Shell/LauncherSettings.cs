@@ -30,7 +30,7 @@ public sealed record LauncherSettings
     {
         // A speed limit of zero or below means no cap: 0 or -5 becomes null. Whitespace-only
         // folder and realm become null, and a blank language falls back to "ru".
-        var normalized = this with
+        return this with
         {
             GameFolder = string.IsNullOrWhiteSpace(this.GameFolder) ? null : this.GameFolder,
             RealmId = string.IsNullOrWhiteSpace(this.RealmId) ? null : this.RealmId,
@@ -39,6 +39,5 @@ public sealed record LauncherSettings
                 : null,
             Language = string.IsNullOrWhiteSpace(this.Language) ? DefaultLanguage : this.Language,
         };
-        return normalized;
     }
 }

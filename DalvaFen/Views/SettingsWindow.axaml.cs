@@ -59,7 +59,7 @@ internal sealed class WindowServices : IWindowServices
 
     // When the settings window is open, dialogs belong to it, otherwise
     // they would appear centered over the launcher behind it.
-    private Window Owner => (Window?)_settings ?? _window;
+    private Window Owner => _settings ?? _window;
 
     public async Task ShowSettingsAsync(MainViewModel viewModel)
     {
