@@ -6,8 +6,8 @@ using DalvaFen.Core.Play;
 /// <param name="GameFolder">Game folder fingerprinted.</param>
 /// <param name="FilesId">Installed files set id on that folder.</param>
 /// <param name="KitId">Compatibility kit id verified.</param>
-/// <param name="Passed">Whether the harness passed.</param>
-/// <param name="LogPath">Absolute harness log path.</param>
+/// <param name="Passed">Whether the dry run passed.</param>
+/// <param name="LogPath">Absolute patcher log path.</param>
 /// <param name="Failure">Failure kind when <paramref name="Passed"/> is false.</param>
 public sealed partial record DryRunRecord(
     string GameFolder,

@@ -8,11 +8,8 @@ namespace DalvaFen.Core.App;
 
 /// <summary>
 /// What the last dry run found, persisted so every later launcher instance knows it.
-/// The Play button reads it without spawning anything: THIS version's smoke test when
-/// the VERSION storyboards have been run for it, the compat bridge's otherwise. <c>null</c>
-/// (no record yet) is "unknown" - and unknown is the compat bridge's job, not a failure.
-/// A beta is gated like every other edition: the loader runs the smoke test there
-/// exactly as in stable, the launcher having no channel opinion about what gets gated.
+/// The Play button reads it without spawning anything. <c>null</c> (no record yet) is
+/// "unknown", not a failure.
 /// </summary>
 public sealed partial record DryRunRecord;
 
@@ -20,7 +17,7 @@ public sealed partial record DryRunRecord;
 /// <see cref="DryRunRecord"/>'s place on disk: a small JSON file in the cache, written
 /// atomically so a launcher revived (or crashed) mid-write never leaves half a record.
 /// The file is a cache, not state worth defending - a missing, torn, or unreadable one
-/// reads as "unknown" and the compat bridge stands; nothing about it ever blocks a launch.
+/// reads as "unknown"; nothing about it ever blocks a launch.
 /// </summary>
 public sealed class DryRunRecordStore(LauncherPaths paths, ILogger<DryRunRecordStore> logger)
 {
@@ -73,8 +70,8 @@ public sealed class DryRunRecordStore(LauncherPaths paths, ILogger<DryRunRecordS
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // A lost record only loses a convenience: the next read is "unknown" and
-            // the compat bridge stands. Never fatal for the one launch that asked.
+            // A lost record only loses a convenience: the next read is "unknown".
+            // Never fatal for the one launch that asked.
             logger.LogWarning(ex, "Could not store the dry-run result in {Path}", FilePath);
         }
     }

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace DalvaFen.Core.App;
 
 /// <summary>
-/// Everything <see cref="LauncherApp.Create"/> needs that differs between hosts: the
+/// Everything <see cref="LauncherComposition.Create"/> needs that differs between hosts: the
 /// storage roots (installed vs. repo-local dev), the launcher host, the trusted keys,
 /// logging, and the settings/self-update seams (installed-client implementations on
 /// the Avalonia side, recording fakes in tests). Everything with a sane default —
@@ -25,7 +25,7 @@ public sealed class LauncherEngineSetup
     public required LauncherPaths Paths { get; init; }
     public required Uri Host { get; init; }
 
-    /// <summary>The signed-update channel; engine MVP is stable only.</summary>
+    /// <summary>The signed-update channel.</summary>
     public string Channel { get; init; } = "stable";
 
     public required TrustedKeys Keys { get; init; }

@@ -25,6 +25,6 @@ public sealed record OperationProgress(
     public bool CanPause => Kind is
         OperationKind.Install or OperationKind.Update;
 
-    /// <summary>Whether the ring can draw a <c>Done / BytesTotal</c> line.</summary>
+    /// <summary>Whether the ring can draw a <c>BytesDone / BytesTotal</c> line.</summary>
     public bool HasBytes => BytesTotal > 0;
 }

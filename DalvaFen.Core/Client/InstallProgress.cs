@@ -6,7 +6,7 @@ namespace DalvaFen.Core.Client;
 ///     A progress report from an install: which phase, how far, and which file it is
 ///     working on. Totals are in bytes.
 /// </summary>
-/// <param name="Phase">The phase currently reporting; <see cref="InstallPhase.Done" /> once a result exists.</param>
+/// <param name="Phase">The phase currently reporting.</param>
 /// <param name="BytesDone">Bytes handled so far in the current phase.</param>
 /// <param name="BytesTotal">Bytes the current phase needs in total.</param>
 /// <param name="CurrentPath">The file currently being worked on, if any.</param>

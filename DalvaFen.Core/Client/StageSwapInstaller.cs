@@ -11,7 +11,7 @@ namespace DalvaFen.Core.Client;
 /// <c>GardelinMeta\stage</c> beside <c>GAME\</c>,
 /// swap into the real tree, drop removed files, write the receipt last, clean the
 /// staging folder. Applies are staging -&gt; live, not patching in place.
-/// A crash before the receipt leaves <c>MissingLocal</c>, and the next run self-heals.
+/// A crash before the receipt leaves the old receipt, and the next run plans again.
 /// </summary>
 public sealed class StageSwapInstaller : IClientInstaller
 {

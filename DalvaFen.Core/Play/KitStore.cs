@@ -10,8 +10,8 @@ namespace DalvaFen.Core.Play;
 public sealed class KitStoreOptions
 {
     /// <summary>
-    /// How long after a successful install or check a missing file counts as Damaged rather than
-    /// Missing.
+    /// How long after a successful install or check a missing file counts as Vanished rather than
+    /// Changed.
     /// </summary>
     public TimeSpan VanishWindow { get; set; } = TimeSpan.FromMinutes(10);
 }
@@ -167,7 +167,7 @@ public sealed class KitStore : IKitStore
                 throw new KitFileVanishedException { Path = installed };
         }
 
-        // A file vanishing within VanishWindow of this is reported as Damaged.
+        // A file vanishing within VanishWindow of this is reported as Vanished.
         _verifiedAt[kitId] = _time.GetUtcNow();
         _logger.LogInformation("Kit {KitId} installed in {Folder}", kitId, directory);
         return directory;

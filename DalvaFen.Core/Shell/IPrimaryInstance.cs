@@ -8,7 +8,7 @@ namespace DalvaFen.Core.Shell;
 /// Scope is the <b>user session</b>. Per-machine installs are one directory
 /// shared by every user, so this does not stop a second user's launcher doing
 /// exactly that; the only lock that does is the install directory's own
-/// <c>install.lock</c>.
+/// <c>folder.lock</c>.
 /// </summary>
 public interface IPrimaryInstance : IDisposable
 {

@@ -71,7 +71,7 @@ public partial class MainView : UserControl
         return false;
     }
 
-    // TitleBar 拖拽（无边框窗口）
+    // Title bar drag (borderless window)
     private void TitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         // Any left press in the view that lands on a non-interactive source drags the window, not
