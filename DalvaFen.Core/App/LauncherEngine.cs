@@ -1158,8 +1158,8 @@ public sealed partial class LauncherEngine : IAsyncDisposable
         // Only a failed dry run counts, and only if it was recorded for the current accepted
         // folder, files id and kit id. Passed records and records for another folder or release
         // never block.
-        var recorded = _dryRun is { Passed: false } record && _folder is { Accepted: true } folder &&
-                       _ids is { } ids && record.Matches(folder.Folder, ids.FilesId, ids.KitId);
+        var dryRunFailed = _dryRun is { Passed: false } record && _folder is { Accepted: true } folder &&
+                           _ids is { } ids && record.Matches(folder.Folder, ids.FilesId, ids.KitId);
 
         return new ReadinessFacts(
             OperationRunning: operationRunning,
@@ -1170,7 +1170,7 @@ public sealed partial class LauncherEngine : IAsyncDisposable
             ManifestAccepted: _client is not null,
             FilesUpToDate: _clientStatus == ClientCheckStatus.UpToDate && !VerifyFoundChanges(),
             KitReady: _kitReady,
-            DryRunFailed: recorded,
+            DryRunFailed: dryRunFailed,
             GameRunning: _gameRunning);
     }
 

@@ -61,7 +61,7 @@ public enum ConnectionState
     Offline,
 }
 
-/// <summary>Whether a launcher update was found and accepted.</summary>
+/// <summary>Whether a signed client release was found and accepted.</summary>
 public enum ReleaseStatus
 {
     Accepted,
@@ -140,7 +140,7 @@ public sealed record LauncherSnapshot
     }
     /// <summary>
     /// Set explicitly because the enum's zero value is Accepted; an unset snapshot must not claim
-    /// an accepted launcher update.
+    /// an accepted release.
     /// </summary>
     public ReleaseStatus Release { get; init; } = ReleaseStatus.NoneAccepted;
 
